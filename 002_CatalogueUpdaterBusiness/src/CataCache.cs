@@ -435,12 +435,12 @@ public class CataCache {
             return true;
         }
 
-        // Only Specialrims need to be checked
-        if (item.BMUdformning != BMUdformning.Speciel) {
+        // Only flat-seat rims need to be checked
+        if (item.BMUdformning != BMUdformning.FLAD) {
             return true;
         }
 
-        // Reached only for special-design rims in statistics group 1 or 2.
+        // Reached only for flat-seat rims in statistics group 1 or 2.
         return carClamping.AllowFlatClamping;
     }
 
