@@ -25,7 +25,7 @@ namespace Igor
                 Console.WriteLine("Jobs:");
                 foreach (var known in Jobs)
                 {
-                    Console.WriteLine($"  -{known.Switch}  {known.HelpText}");
+                    Console.WriteLine($"  {known.Switch}  {known.HelpText}");
                 }
 
                 return args.Length > 0 ? 1 : 0;
