@@ -80,8 +80,9 @@ namespace SqlServerStandIn
                         writeMessage(stream, reply);
                     }
                 }
-                catch (IOException)
+                catch (Exception)
                 {
+                    // A closed socket or a message this stand-in cannot read ends the connection.
                 }
             }
         }
@@ -205,8 +206,7 @@ namespace SqlServerStandIn
 
             if (procedure != "sp_executesql")
             {
-                session.RunBatch("exec [" + procedure + "]", new Dictionary<string, object>(), reply, true);
-                return;
+                throw new IOException("only sp_executesql is supported, not " + procedure);
             }
 
             var parameters = new Dictionary<string, object>();
