@@ -223,7 +223,7 @@ namespace SqlServerStandIn
                     break;
                 case "exec":
                 case "execute":
-                    procedure(translate(tokens.Skip(tokens.IndexOf(tokens.First(significant)) + 1).ToList()), parameters, reply, done);
+                    procedure(Regex.Replace(translate(tokens), @"^\s*exec(ute)?\s+", "", Options), parameters, reply, done);
                     return;
                 case "truncate":
                     var text = translate(tokens);
