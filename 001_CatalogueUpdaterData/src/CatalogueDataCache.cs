@@ -483,7 +483,7 @@ and len(s.VareId) > 0
             using (var sqlConn = new SqlConnection(_webCacheConnectionString))
             {
                 sqlConn.Open();
-                var bulkCopy = new SqlBulkCopy(sqlConn);
+                using var bulkCopy = new SqlBulkCopy(sqlConn);
                 bulkCopy.ColumnMappings.Add("CarId", "CarId");
                 bulkCopy.ColumnMappings.Add("ItemId", "ItemId");
                 bulkCopy.ColumnMappings.Add("IsFloatFixing", "IsFloatFixing");
@@ -508,6 +508,7 @@ and len(s.VareId) > 0
                 // Staging is emptied inside the same transaction, so a failed merge leaves it
                 // filled for a retry.
                 sqlConn.Execute(@"
+set xact_abort on
 begin tran
 
 ;with target as (

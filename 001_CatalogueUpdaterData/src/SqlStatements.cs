@@ -108,6 +108,7 @@ from EW$ForbudtListen f
         /// deletes only stale pairs of those cars and never touches others.
         /// </summary>
         internal const string MergeTmp = @"
+set xact_abort on
 begin tran
 
 ;with target as (

@@ -87,15 +87,15 @@ public class CataCache {
 
             currCar++;
 
-            if (car.TvingBredSmal) {
-                return;
-            }
-
             // Periodic merges are turned off when a debug car id is set. Only the final merge then
             // runs.
             if (_debugCarId == null && currCar % NumCarsBetweenMerges == 0) {
                 writeLogLine($@"Processed {currCar} of {_cache.CarInfos.Count} Merging...");
                 tryMergeTmpTable(writeLogLine);
+            }
+
+            if (car.TvingBredSmal) {
+                return;
             }
 
             var steps = new List<Action>() {
