@@ -219,7 +219,7 @@ public class CataCache {
             p.FælgGruppe == car.FælgGruppe &&
             p.VareType == "STÅLFÆLG" &&
             p.CenterHul == car.CenterHul &&
-            p.FælgStr >= (decimal) car.FælgStørrelse &&
+            p.FælgStr >= car.FælgStørrelse &&
             p.FælgBredde >= car.FælgMin &&
             p.FælgBredde <= car.FælgMax &&
             (p.PcdAfs1 == car.PcdAfs || p.PcdAfs2 == car.PcdAfs) &&
@@ -452,9 +452,8 @@ public class CataCache {
             return true;
         }
 
-        // The car's rim size is a float cast to decimal, so it is compared after conversion.
-        return p.FælgStr >= (decimal) car.FælgStørrelse &&
-               p.FælgStr <= (decimal) car.FælgStørrelseMax &&
+        return p.FælgStr >= car.FælgStørrelse &&
+               p.FælgStr <= car.FælgStørrelseMax &&
                p.FælgBredde >= car.FælgMin &&
                p.FælgBredde <= car.FælgMax;
     }
