@@ -115,12 +115,12 @@ public class CataCache {
             // which the forbid steps then filter.
             runFiveSteelCarJoin(car, rows);
 
-            var steps1 = new List<Action>() {
+            var filterSteps = new List<Action>() {
                 () => timeAndLog("FORBID_STEEL", runSixForbiddenSteel, rows),
                 () => timeAndLog("FORBID_LIST", runSevenForbiddenList, rows),
                 () => timeAndLog("SANITIZE", runEightSanitize, car, rows),
             };
-            Parallel.ForEach(steps1, p => { p(); });
+            Parallel.ForEach(filterSteps, p => { p(); });
 
             // Runs only after every filter has finished, so the rows it commits are final.
             runNineCommit(rows, car);
@@ -309,13 +309,13 @@ public class CataCache {
         if (rows.IsEmpty) {
             _cache.AddCarToRemovals(car.Id);
         } else {
-            var columns = rows
+            var combinations = rows
                 .Select(p => new CarItemCombinationDto(
                     p.Value.CatalogueCombinationCarId,
                     p.Value.AltItemId,
                     p.Value.FloatFixing))
                 .ToList();
-            _cache.BulkCopyToTmpTable(columns);
+            _cache.BulkCopyToTmpTable(combinations);
         }
     }
 
@@ -397,12 +397,12 @@ public class CataCache {
 
     private static bool centerHulOk(CarInfoDto car, ItemDto p) {
         // Absolute difference of the two centre bores.
-        var cardDiff = car.CenterHul - p.CenterHul > 0 ? car.CenterHul - p.CenterHul : -(car.CenterHul - p.CenterHul);
+        var centerHulDiff = car.CenterHul - p.CenterHul > 0 ? car.CenterHul - p.CenterHul : -(car.CenterHul - p.CenterHul);
 
         // Bores from 75 up always pass. Below that, a difference from 0.3 through 0.8 is rejected
         // and anything outside that band passes. For example 57.1 against 57.6 gives 0.5 and
         // fails.
-        return car.CenterHul >= 75 || cardDiff < 0.3m || cardDiff > 0.8m;
+        return car.CenterHul >= 75 || centerHulDiff < 0.3m || centerHulDiff > 0.8m;
     }
 
     private static bool akselTrykOk(CarInfoDto car, ItemDto p) {
